@@ -102,6 +102,16 @@ namespace UDWsEllas.Tests
         }
 
         [Fact]
+        public void SendCertificate_WithoutADocument_SendsTheCpfTypedWithoutItsPunctuation()
+        {
+            Send("/C=BR/O=Teste/CN=NOME", false);
+            Answer(Box, "123.456.789-01");
+            Answer(Box);
+            Assert.Equal(0, Ended());
+            Assert.Equal("LOG1;12345678901", File.ReadAllText(Path.Combine(data, "CHAVE", "envios.log")).Trim());
+        }
+
+        [Fact]
         public void SendCertificate_WithoutADocument_AsksTheCpf_AndWithNoneStoresNothing()
         {
             Send("/C=BR/O=Teste/CN=NOME", false);
