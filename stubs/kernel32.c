@@ -35,12 +35,17 @@ static char *read_file(const char *path)
     return text;
 }
 
+static void trim(const char **from, const char **to)
+{
+    while (*from < *to && isspace((unsigned char)**from))
+        (*from)++;
+    while (*to > *from && isspace((unsigned char)(*to)[-1]))
+        (*to)--;
+}
+
 static int name_is(const char *from, const char *to, const char *name)
 {
-    while (from < to && isspace((unsigned char)*from))
-        from++;
-    while (to > from && isspace((unsigned char)to[-1]))
-        to--;
+    trim(&from, &to);
     return strlen(name) == (size_t)(to - from) && strncasecmp(from, name, to - from) == 0;
 }
 
@@ -75,26 +80,25 @@ static void find(char *text, const char *section, const char *key, char **key_li
 int GetPrivateProfileString(const char *section, const char *key, const char *def,
                             char *ret, int size, const char *file)
 {
-    char *path = unix_path(file), *text = read_file(path), *key_line, *section_end;
+    char *path, *text, *key_line, *section_end;
     const char *from = def ? def : "", *to = from + strlen(from);
     int n;
+    if (size <= 0)
+        return 0;
+    path = unix_path(file);
+    text = read_file(path);
     free(path);
     find(text, section, key, &key_line, &section_end);
     if (key_line) {
         from = strchr(key_line, '=') + 1;
         to = end_of_line(key_line);
-        while (from < to && isspace((unsigned char)*from))
-            from++;
-        while (to > from && isspace((unsigned char)to[-1]))
-            to--;
+        trim(&from, &to);
     }
-    n = size > 0 && to - from > size - 1 ? size - 1 : (int)(to - from);
-    if (size > 0) {
-        memcpy(ret, from, n);
-        ret[n] = 0;
-    }
+    n = to - from > size - 1 ? size - 1 : (int)(to - from);
+    memcpy(ret, from, n);
+    ret[n] = 0;
     free(text);
-    return size > 0 ? n : 0;
+    return n;
 }
 
 int WritePrivateProfileString(const char *section, const char *key, const char *val, const char *file)
