@@ -219,10 +219,12 @@ namespace UDWsEllas.Tests
             return program.ExitCode;
         }
 
-        // Waits for a visible window whose name matches, types text into it, presses the key and waits for it to go.
+        // Waits for a visible window whose name matches and lets it finish showing (a key sent at once can be lost),
+        // types text into it, presses the key and waits for it to go.
         static void Answer(string name, string text = "", string key = "Return")
         {
             string window = Visible(name, w => w != null);
+            Thread.Sleep(300);
             Run("xdotool", "windowfocus", "--sync", window);
             if (text != "")
                 Run("xdotool", "type", "--delay", "20", text);
