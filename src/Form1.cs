@@ -46,7 +46,7 @@ namespace UDWsEllas
         private void Form1_Load(object sender, EventArgs e)
         {
 
-            if (Environment.GetCommandLineArgs().Length == 1)
+            if (Environment.GetCommandLineArgs().Length < 4 || (Environment.GetCommandLineArgs().GetValue(1).ToString() == "1" && Environment.GetCommandLineArgs().Length < 5))
             {
                 System.Windows.Forms.MessageBox.Show("Parametros incorretos.", "Serviço de Automação Ellas", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
