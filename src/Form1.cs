@@ -283,7 +283,7 @@ namespace UDWsEllas
                                 foreach (string strSubjectName in arrSubjectName)
                                 {
 
-                                    if (strSubjectName.Substring(0, 3).ToUpper() == "CN=")
+                                    if (strSubjectName.Trim().ToUpper().StartsWith("CN="))
                                     {
                                         if (strSubjectName.Replace("CN=", "").Split(':').Count() == 1)
                                         { 
