@@ -287,7 +287,7 @@ namespace UDWsEllas
                                     {
                                         if (strSubjectName.Replace("CN=", "").Split(':').Count() == 1)
                                         { 
-                                         strCPF = Microsoft.VisualBasic.Interaction.InputBox("Informe o CPF do titular do Certificado Digital.", inputTitle, "", -1, -1);
+                                         strCPF = Microsoft.VisualBasic.Interaction.InputBox("Informe o CPF do titular do Certificado Digital.", inputTitle + " - CPF", "", -1, -1);
                                          strCPF = strCPF.Replace("-", "").Replace(".", "");
                                         }
                                         break;
