@@ -196,10 +196,9 @@ namespace UDWsEllas
                     
                         buffer                        = Convert.FromBase64String(arrConte[1].ToString());
 
-                        outStream                     = new FileStream(strArquivo, FileMode.Create);
-                        outStream.Write(buffer, 0, buffer.Length);
+                        using (outStream              = new FileStream(strArquivo, FileMode.Create))
+                            outStream.Write(buffer, 0, buffer.Length);
 
-                        outStream.Close();
                         outStream                     = null;
                     
                         while (File.Exists(strArquivo) == false)
