@@ -13,22 +13,18 @@ namespace UDWsEllas
 
             try
             {
-                X509Certificate2 obj = new X509Certificate2(strArqPFX, strSenhaPFX, X509KeyStorageFlags.MachineKeySet);
-
-                return obj;
+                return new X509Certificate2(strArqPFX, strSenhaPFX, X509KeyStorageFlags.MachineKeySet);
             }
             catch (Exception erro)
             {
                 MessageBox.Show(erro.Message + " " + erro.InnerException + "Arquivo " + strArqPFX, "Serviço de Automação Ellas", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                {
-                    return null;
-                }
+                return null;
             }
         }
 
-        public bool RemoteCertificateValidationCallback(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sllPolicyErrors)
+        public bool RemoteCertificateValidationCallback(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
-            return sllPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
     }
 }
