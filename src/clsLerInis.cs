@@ -23,16 +23,16 @@ namespace UDWsEllas
 		/// </summary>
 		public void GravarINI(string strSecao, string strCampo, string strValor, string strFile = "")
 		{
-			string strInistuario = "";
+			string strArqIni = "";
 			if (strFile == "")
 			{
-				strInistuario = nomeArquivoINI();
+				strArqIni = nomeArquivoINI();
 			}
 			else
 			{
-				strInistuario = strFile;
+				strArqIni = strFile;
 			}
-			WritePrivateProfileString(strSecao, strCampo, strValor, strInistuario);
+			WritePrivateProfileString(strSecao, strCampo, strValor, strArqIni);
 		}
 		#endregion
 
@@ -42,27 +42,27 @@ namespace UDWsEllas
 		/// </summary>
 		public string LerINI(string strSecao, string strCampo, string strDefault = "", string strFile = "")
 		{
-			string strInistuario = "";
+			string strArqIni = "";
 			if (strFile == "")
 			{
-				strInistuario = nomeArquivoINI();
+				strArqIni = nomeArquivoINI();
 			}
 			else
 			{
-				strInistuario = strFile;
+				strArqIni = strFile;
 			}
 			StringBuilder sbRetorno = new StringBuilder(500);
 			if (strDefault == "")
 			{
-				GetPrivateProfileString(strSecao, strCampo, "", sbRetorno, 500, strInistuario);
+				GetPrivateProfileString(strSecao, strCampo, "", sbRetorno, 500, strArqIni);
 			}
 			else
 			{
-				GetPrivateProfileString(strSecao, strCampo, strDefault, sbRetorno, 500, strInistuario);
+				GetPrivateProfileString(strSecao, strCampo, strDefault, sbRetorno, 500, strArqIni);
 				if (sbRetorno.ToString() == strDefault.Trim())
 				{ //Foi retornado o valor default pois a chave não existe.
 					//As linhas abaixo gravam a chave no inifile
-					GravarINI(strSecao, strCampo, strDefault, strInistuario);
+					GravarINI(strSecao, strCampo, strDefault, strArqIni);
 				}
 			}
 			return sbRetorno.ToString();
@@ -73,8 +73,7 @@ namespace UDWsEllas
 
 		private string nomeArquivoINI()
 		{
-			string strFile = Application.StartupPath+"\\"+Application.ProductName+".ini";
-			return strFile;
+			return Application.StartupPath+"\\"+Application.ProductName+".ini";
 		}
 		#endregion
 	}
