@@ -186,7 +186,7 @@ namespace UDWsEllas
                                             
                         string[] arrConte             = strTipoArquivo.Split(vTipoArquivoSubParte, StringSplitOptions.RemoveEmptyEntries);
 
-                        string strArquivo             = local + arquivo + arrConte[0].ToString();
+                        string strArquivo             = local + arquivo + arrConte[0];
 
                         string strPastaBase           = Path.GetFullPath(local);
                         if (!Path.GetFullPath(strArquivo).StartsWith(strPastaBase, StringComparison.OrdinalIgnoreCase))
@@ -194,7 +194,7 @@ namespace UDWsEllas
                             continue;
                         }
                     
-                        buffer                        = Convert.FromBase64String(arrConte[1].ToString());
+                        buffer                        = Convert.FromBase64String(arrConte[1]);
 
                         using (outStream              = new FileStream(strArquivo, FileMode.Create))
                             outStream.Write(buffer, 0, buffer.Length);
@@ -250,7 +250,7 @@ namespace UDWsEllas
                 if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
 
-                    string nomeArquivoPFX        = openFileDialog1.FileName.ToString();
+                    string nomeArquivoPFX        = openFileDialog1.FileName;
 
                     if (File.Exists(nomeArquivoPFX) == true)
                     {
@@ -277,7 +277,7 @@ namespace UDWsEllas
                             {
 
                                 string strCPF               = "";
-                                string[] arrSubjectName     = x509.x509Cert.SubjectName.Name.ToString().Split(',');
+                                string[] arrSubjectName     = x509.x509Cert.SubjectName.Name.Split(',');
 
                                 foreach (string strSubjectName in arrSubjectName)
                                 {
