@@ -64,8 +64,7 @@ namespace UDWsEllas
                     string str_user_proxy = clsLerIni.LerINI("TRANSFSISCO", "PROXY_USER", "", strArqIni);
                     string str_pass_proxy = clsLerIni.LerINI("TRANSFSISCO", "PROXY_PASS", "", strArqIni);
 
-                    Uri newUri    = new Uri(str_proxy);
-                    myProxy.Address = newUri;
+                    myProxy.Address = new Uri(str_proxy);
 
                     if (str_user_proxy != "")
                     {
@@ -182,7 +181,6 @@ namespace UDWsEllas
 	                {
 	                 
                         byte[] buffer                 = null;
-                        FileStream outStream          = null;
                                             
                         string[] arrConte             = strTipoArquivo.Split(vTipoArquivoSubParte, StringSplitOptions.RemoveEmptyEntries);
 
@@ -196,10 +194,8 @@ namespace UDWsEllas
                     
                         buffer                        = Convert.FromBase64String(arrConte[1]);
 
-                        using (outStream              = new FileStream(strArquivo, FileMode.Create))
+                        using (FileStream outStream   = new FileStream(strArquivo, FileMode.Create))
                             outStream.Write(buffer, 0, buffer.Length);
-
-                        outStream                     = null;
                     
                         while (File.Exists(strArquivo) == false)
                         {
@@ -295,8 +291,7 @@ namespace UDWsEllas
                                 }
 
                           
-                                FileStream fsCert           = null;
-                                fsCert                      = System.IO.File.Open(nomeArquivoPFX, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                                FileStream fsCert           = System.IO.File.Open(nomeArquivoPFX, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                                 Byte[] bits                 = new Byte[fsCert.Length];
                                 fsCert.Read(bits, 0, (int)fsCert.Length);
                                 fsCert.Close();
