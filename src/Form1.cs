@@ -235,9 +235,9 @@ namespace UDWsEllas
 
             clsCert x509 = new clsCert();
 
-            bool blnFlagErro             = false;
+            bool blnCertificadoValido    = false;
 
-            while (blnFlagErro == false) // Enquanto Nao tiver um certificado válido no keystore...
+            while (blnCertificadoValido == false) // Enquanto Nao tiver um certificado válido no keystore...
             {
 
                 openFileDialog1.Filter   = "Certificado Digital|*.pfx;*.p12|Todos Arquivos (*.*)|*.*";
@@ -336,7 +336,7 @@ namespace UDWsEllas
                                     System.Windows.Forms.MessageBox.Show(erroCatch.Message, "Serviço de Automação Ellas", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                                 }
 
-                                blnFlagErro = true;
+                                blnCertificadoValido = true;
                                
                             }
                         }
